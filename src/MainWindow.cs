@@ -42,6 +42,8 @@ internal sealed class MainWindow : Form {
     bool binding;
 
     PageItem current { get { return pages.SelectedItem as PageItem; } }
+    // Mono's Control has no DeviceDpi, so the window's DPI is read from its Graphics.
+    new int DeviceDpi { get { using (var graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
 
     void EditDocumentName() {
         var selected = current;
