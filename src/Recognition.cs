@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -15,6 +14,9 @@ namespace TriPDF {
 
     [DllImport(Lib)]
     private static extern int TessBaseAPIInit3(IntPtr handle, string datapath, string language);
+
+    [DllImport(Lib)]
+    private static extern void TessBaseAPISetPageSegMode(IntPtr handle, int mode);
 
     [DllImport(Lib)]
     private static extern void TessBaseAPISetImage(IntPtr handle, byte[] imagedata, int width, int height, int bytesPerPixel, int bytesPerLine);
@@ -56,6 +58,9 @@ namespace TriPDF {
       try {
         orientation = Start(dataFolder, "osd");
         reader = Start(dataFolder, "fra");
+        // One column of text of varying sizes: a single block drops a title much larger than the
+        // lines under it, and the automatic layout also reads sideways text.
+        TessBaseAPISetPageSegMode(reader, 4);
       } catch {
         Dispose();
         throw;
@@ -115,14 +120,12 @@ namespace TriPDF {
       } finally { TessDeleteText(text); }
     }
 
-    // Majuscules sans accents, apostrophes droites et espaces simples.
+    // Lettres et chiffres seuls, en majuscules sans accents : apostrophes et espaces lus
+    // au hasard ne comptent pas.
     private static string Plain(string text) {
       StringBuilder plain = new StringBuilder();
-      foreach (char c in text.Normalize(NormalizationForm.FormD)) {
-        if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
-        char d = c == '’' ? '\'' : char.IsWhiteSpace(c) ? ' ' : char.ToUpperInvariant(c);
-        if (d != ' ' || plain.Length == 0 || plain[plain.Length - 1] != ' ') plain.Append(d);
-      }
+      foreach (char c in text.Normalize(NormalizationForm.FormD))
+        if (char.IsLetterOrDigit(c)) plain.Append(char.ToUpperInvariant(c));
       return plain.ToString();
     }
 
