@@ -46,8 +46,8 @@ namespace TriPDF {
       if (xs.Count < 50) return 0;
       double best = 0, bestScore = Sharpness(xs, ys, 0);
       // A coarse sweep, then a finer one around its best angle.
-      foreach (double stride in new[] { 0.5, 0.05 }) {
-        double centre = best, span = stride == 0.5 ? SkewRange : 0.5;
+      foreach ((double stride, double span) in new[] { (0.5, SkewRange), (0.05, 0.5) }) {
+        double centre = best;
         for (double angle = centre - span; angle <= centre + span + 1e-9; angle += stride) {
           double score = Sharpness(xs, ys, angle);
           if (score > bestScore) { bestScore = score; best = Math.Round(angle, 2); }
