@@ -44,12 +44,14 @@ namespace TriPDF {
         }
       }
       if (xs.Count < 50) return 0;
-      double best = 0, bestScore = Sharpness(xs, ys, 0);
+      // No point lies further than this from the centre along either axis.
+      int extent = Math.Max(w, h) / step / 2 + 1;
+      double best = 0, bestScore = Sharpness(xs, ys, extent, 0);
       // A coarse sweep, then a finer one around its best angle.
       foreach ((double stride, double span) in new[] { (0.5, SkewRange), (0.05, 0.5) }) {
         double centre = best;
         for (double angle = centre - span; angle <= centre + span + 1e-9; angle += stride) {
-          double score = Sharpness(xs, ys, angle);
+          double score = Sharpness(xs, ys, extent, angle);
           if (score > bestScore) { bestScore = score; best = Math.Round(angle, 2); }
         }
       }
@@ -57,11 +59,8 @@ namespace TriPDF {
     }
 
     // Sum of squared differences between neighbouring rows once turned by degrees.
-    private static double Sharpness(List<int> xs, List<int> ys, double degrees) {
+    private static double Sharpness(List<int> xs, List<int> ys, int extent, double degrees) {
       double radians = degrees * Math.PI / 180, sin = Math.Sin(radians), cos = Math.Cos(radians);
-      int extent = 0;
-      foreach (int x in xs) extent = Math.Max(extent, Math.Abs(x));
-      foreach (int y in ys) extent = Math.Max(extent, Math.Abs(y));
       int[] rows = new int[4 * extent + 3];
       for (int i = 0; i < xs.Count; i++) rows[(int)Math.Round(-xs[i] * sin + ys[i] * cos) + 2 * extent + 1]++;
       double score = 0;
