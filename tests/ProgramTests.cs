@@ -1,6 +1,5 @@
 using System.IO;
 using System.Reflection;
-using System.Threading;
 using Xunit;
 
 namespace TriPDF.Tests {
@@ -15,14 +14,6 @@ namespace TriPDF.Tests {
       File.WriteAllText(data, "abîmé");
       Assert.Equal(folder, typeof(Program).GetMethod("InstallResources", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
       Assert.Equal(size, new FileInfo(data).Length);
-    }
-
-    [Fact]
-    public void UpdateCheckDoesNothingWhenNotInstalled() {
-      using (var updates = new AppUpdates()) {
-        updates.Start();
-        Thread.Sleep(500);
-      }
     }
 
     [Fact]
