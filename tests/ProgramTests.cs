@@ -1,5 +1,4 @@
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace TriPDF.Tests {
@@ -12,7 +11,7 @@ namespace TriPDF.Tests {
       Assert.True(File.Exists(Path.Combine(folder, "osd.traineddata")) && File.Exists(Path.Combine(folder, "libpdfium.so")));
       long size = new FileInfo(data).Length;
       File.WriteAllText(data, "abîmé");
-      Assert.Equal(folder, typeof(Program).GetMethod("InstallResources", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+      Assert.Equal(folder, Scans.Install());
       Assert.Equal(size, new FileInfo(data).Length);
     }
 

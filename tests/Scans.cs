@@ -13,7 +13,12 @@ namespace TriPDF.Tests {
 
     static Scans() {
       PdfDocument.FPDF_InitLibrary();
-      Engine = (string)typeof(Program).GetMethod("InstallResources", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+      Engine = Install();
+    }
+
+    // Program.InstallResources, as the start calls it.
+    public static string Install() {
+      return (string)typeof(Program).GetMethod("InstallResources", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
     }
 
     public static string Text(double x, double y, double size, string text, double grey = 0, bool mirror = false) {
