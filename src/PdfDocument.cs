@@ -239,7 +239,9 @@ sealed class PdfDocument : IDisposable
             int saved = FPDF_SaveAsCopy(output, ref writer, 0);
             // This keeps the delegate alive until PDFium can no longer call it.
             GC.KeepAlive(writer.Write);
-            if (saved == 0 || error != null) throw new IOException("Impossible d’enregistrer le PDF.", error);
+            if (saved != 0 && error == null) try { stream.Flush(); } catch (IOException ex) { error = ex; }
+            // A failed save leaves no partial file behind, so a retry can use the same path.
+            if (saved == 0 || error != null) { try { stream.Dispose(); } catch (IOException) { } File.Delete(path); throw new IOException("Impossible d’enregistrer le PDF.", error); }
         }
         finally { FPDF_CloseDocument(output); }
     }
