@@ -52,7 +52,7 @@ static class Program
     // ainsi qu’un seul fichier, facile à copier ou remplacer.
     private static string InstallResources()
     {
-        using var archive = (Stream)typeof(Program).Assembly.GetManifestResourceStream("native.zip");
+        using var archive = typeof(Program).Assembly.GetManifestResourceStream("native.zip");
         using var sha = SHA256.Create();
         // The folder is named from the first 24 hex characters of the archive's SHA-256. A
         // different archive extracts to a new folder.
@@ -68,9 +68,9 @@ static class Program
         {
             // Hashing read the stream to its end.
             archive.Position = 0;
-            using var archive2 = new ZipArchive(archive, ZipArchiveMode.Read, true);
+            using var zip = new ZipArchive(archive, ZipArchiveMode.Read, true);
             Directory.CreateDirectory(folder);
-            foreach (var entry in archive2.Entries)
+            foreach (var entry in zip.Entries)
             {
                 var path = Path.Combine(folder, entry.FullName);
                 // Files of the expected size are skipped. Their content is not compared.
