@@ -66,7 +66,7 @@ namespace TriPDF {
 
           type = Naming.Numbered(type, numbering);
           Bitmap thumb;
-          using (Bitmap oriented = ToBitmap(raster)) thumb = Thumbnail(oriented, rotation, skew);
+          using (Bitmap full = ToBitmap(raster)) thumb = Thumbnail(full, rotation, skew);
           // The Detected fields copy the starting state so NewCorrections can tell manual changes.
           // Blank pages start set aside.
           dossier.Pages.Add(new PageItem {
@@ -98,16 +98,16 @@ namespace TriPDF {
         rotation = candidates[0];
         skew = 0;
         type = "";
-        bool first2 = true;
+        bool firstCandidate = true;
         foreach (int candidate in candidates) {
           int width, height;
-          byte[] lineUp = Straighten.Quarter(gray, w, h, candidate, out width, out height);
-          double inclination = Straighten.EstimateSkew(lineUp, width, height);
-          string reading2 = recognition.Identify(Straighten.Deskew(lineUp, width, height, inclination), width, height);
+          byte[] upright = Straighten.Quarter(gray, w, h, candidate, out width, out height);
+          double inclination = Straighten.EstimateSkew(upright, width, height);
+          string identified = recognition.Identify(Straighten.Deskew(upright, width, height, inclination), width, height);
           // When nothing reads, rotation stays on the first candidate and keeps that candidate's
           // skew.
-          if (first2) { skew = inclination; first2 = false; }
-          if (reading2.Length > 0) { rotation = candidate; skew = inclination; type = reading2; return; }
+          if (firstCandidate) { skew = inclination; firstCandidate = false; }
+          if (identified.Length > 0) { rotation = candidate; skew = inclination; type = identified; return; }
         }
       }
     }
@@ -118,8 +118,8 @@ namespace TriPDF {
       lock (reading) {
         foreach (int candidate in new[] { 0, 180 }) {
           int width, height;
-          byte[] lineUp = Straighten.Quarter(gray, w, h, candidate, out width, out height);
-          string reading = recognition.Identify(Straighten.Mirror(lineUp, width, height), width, height);
+          byte[] upright = Straighten.Quarter(gray, w, h, candidate, out width, out height);
+          string reading = recognition.Identify(Straighten.Mirror(upright, width, height), width, height);
           if (reading.Length > 0) return true;
         }
         return false;
