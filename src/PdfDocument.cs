@@ -173,10 +173,10 @@ sealed class PdfDocument : IDisposable
                 throw new IOException("La copie des pages a échoué.");
             for (int i = 0; i < pages.Length; i++)
             {
-                var quarters = rotations == null ? 0 : rotations[i];
+                var degrees = rotations == null ? 0 : rotations[i];
                 var skew = skews == null ? 0.0 : skews[i];
                 // rotations holds degrees. Pages that need no correction are not loaded.
-                if (quarters % 360 == 0 && skew == 0.0) continue;
+                if (degrees % 360 == 0 && skew == 0.0) continue;
                 var page = FPDF_LoadPage(output, i);
                 if (page == IntPtr.Zero) throw new IOException("Impossible de redresser la page " + (pages[i] + 1) + ".");
                 try
@@ -187,30 +187,30 @@ sealed class PdfDocument : IDisposable
                         var radians = skew * Math.PI / 180.0;
                         var cos = Math.Cos(radians);
                         var sin = Math.Sin(radians);
-                        double left, bottom;
+                        double cx, cy;
                         // La MediaBox peut être décentrée.
                         if (FPDFPage_GetMediaBox(page, out var l, out var b, out var r, out var t) != 0)
                         {
-                            left = (l + r) / 2.0;
-                            bottom = (b + t) / 2.0;
+                            cx = (l + r) / 2.0;
+                            cy = (b + t) / 2.0;
                         }
                         else
                         {
                             // Fallback centre: the halves are swapped when the page's rotation is
                             // an odd number of quarter turns.
-                            left = FPDF_GetPageWidthF(page) / 2.0;
-                            bottom = FPDF_GetPageHeightF(page) / 2.0;
-                            if (FPDFPage_GetRotation(page) % 2 == 1) (left, bottom) = (bottom, left);
+                            cx = FPDF_GetPageWidthF(page) / 2.0;
+                            cy = FPDF_GetPageHeightF(page) / 2.0;
+                            if (FPDFPage_GetRotation(page) % 2 == 1) (cx, cy) = (cy, cx);
                         }
                         int count = FPDFPage_CountObjects(page);
                         for (int o = 0; o < count; o++)
-                            FPDFPageObj_Transform(FPDFPage_GetObject(page, o), cos, sin, -sin, cos, left - cos * left + sin * bottom, bottom - sin * left - cos * bottom);
+                            FPDFPageObj_Transform(FPDFPage_GetObject(page, o), cos, sin, -sin, cos, cx - cos * cx + sin * cy, cy - sin * cx - cos * cy);
                         if (FPDFPage_GenerateContent(page) == 0)
                             throw new IOException("Impossible de redresser la page " + (pages[i] + 1) + ".");
                     }
                     // The skew is applied in unrotated page space before the quarter turns are
                     // added to the page's rotation. Example: an existing 3 plus 180° gives 1.
-                    FPDFPage_SetRotation(page, (FPDFPage_GetRotation(page) + (((quarters % 360) + 360) % 360) / 90) % 4);
+                    FPDFPage_SetRotation(page, (FPDFPage_GetRotation(page) + (((degrees % 360) + 360) % 360) / 90) % 4);
                 }
                 finally { FPDF_ClosePage(page); }
             }
