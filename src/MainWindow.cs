@@ -155,7 +155,7 @@ internal sealed class MainWindow : Form {
         home.Visible = view == home; review.Visible = view == review; result.Visible = view == result; view.BringToFront();
         back.Visible = view == result; action.Visible = view != home; open.Visible = view != home;
         if (view == home) summary.Text = busy ? "Lecture du dossier en cours…" : "PDF du véhicule";
-        if (view == result) { action.Text = "Enregistrer dans un dossier…"; action.Enabled = true; summary.Text = outputs.Count.ToString() + (outputs.Count > 1 ? " PDF prêts" : " PDF prêt"); }
+        if (view == result) { action.Text = "Enregistrer dans un dossier…"; action.Enabled = true; summary.Text = outputs.Count + (outputs.Count > 1 ? " PDF prêts" : " PDF prêt"); }
     }
     void ChooseFile() {
         if (busy) return;

@@ -27,7 +27,7 @@ static class Naming
         // Only the text before a body-type word such as TRACTEUR is kept. Without one, the model
         // is unchanged.
         model = Regex.Split(model, "[\\s-]+(?:TRACTEUR|PORTEUR|CAMION|REMORQUE|BENNE|FOURGON|ROUTIER)\\b", RegexOptions.IgnoreCase)[0];
-        var plate = string.Join("-", from Group g in registration.Groups.Cast<Group>().Skip(1) select g.Value);
+        var plate = string.Join("-", from g in registration.Groups.Cast<Group>().Skip(1) select g.Value);
         // Example: "12 Volvo FH TRACTEUR AB123CD" gives "12 VOLVO FH AB-123-CD".
         return Regex.Replace(fleet.Groups[1].Value + " " + model + " " + plate, "\\s+", " ").ToUpperInvariant();
     }
