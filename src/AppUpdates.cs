@@ -9,12 +9,12 @@ namespace TriPDF {
   // Surveille les mises à jour en silence, toutes les quatre heures.
   // En cas d'échec, rien ne s'affiche : l'application reste utilisable.
   sealed class AppUpdates : IDisposable {
+    private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
+    private Timer timer;
     /// <summary>
     /// Set while a check runs, so an overlapping timer tick returns at once instead of starting a
     /// second check.
     /// </summary>
-    private readonly CancellationTokenSource lifetime = new CancellationTokenSource();
-    private Timer timer;
     private int running;
 
     public void Start() {
