@@ -1,15 +1,6 @@
 namespace TriPDF;
 
 using System.Drawing;
-using System.IO;
-
-sealed class OutputPdf
-{
-    public string Path;
-    public string Pages;
-
-    public override string ToString() => System.IO.Path.GetFileName(Path);
-}
 
 sealed class PageItem
 {
